@@ -13,13 +13,13 @@ namespace ReadFeliCa64
     {
         private struct SystemCodes
         {
-            public int SystemCode;
+            public IntPtr SystemCode;
             public byte TimeSlot;
         }
         private struct CardInformation
         {
-            public int Idm;
-            public int Pmm;
+            public IntPtr Idm;
+            public IntPtr Pmm;
         }
         [DllImport("felica_for_vb.dll", EntryPoint="initialize_library", ExactSpelling=true, CharSet=CharSet.Ansi, SetLastError=true)]
         private static extern byte InitializeLibrary();
@@ -48,7 +48,7 @@ namespace ReadFeliCa64
             int returnCode;
 
             //ファイル出力
-            string ResultFile = Application.StartupPath + @"\ReadFeliCa64.log";
+            string ResultFile = Path.Combine(Application.StartupPath, "ReadFeliCa64.log");
 
             try
             {
@@ -62,10 +62,10 @@ namespace ReadFeliCa64
                 //'pollingオブジェクトの初期化      
                 systemCode[0] = 0xFF;
                 systemCode[1] = 0xFF;
-                polling.SystemCode = pinnedSystemCode.AddrOfPinnedObject().ToInt32();
+                polling.SystemCode = pinnedSystemCode.AddrOfPinnedObject();
                 polling.TimeSlot = 0;
-                cardInformation.Idm = pinnedidm.AddrOfPinnedObject().ToInt32();
-                cardInformation.Pmm = pinnedpmm.AddrOfPinnedObject().ToInt32();
+                cardInformation.Idm = pinnedidm.AddrOfPinnedObject();
+                cardInformation.Pmm = pinnedpmm.AddrOfPinnedObject();
 
                 //  警告：CARDカード入れてから実行してください    
                 //' idmの取得    
