@@ -30,7 +30,7 @@ namespace ReadFeliCa64
         [DllImport("felica_for_vb.dll", EntryPoint="close_reader_writer", ExactSpelling=true, CharSet=CharSet.Ansi, SetLastError=true)]
         private static extern byte CloseReaderWriter();
         [DllImport("felica_for_vb.dll", EntryPoint="polling_and_get_card_information", ExactSpelling=true, CharSet=CharSet.Ansi, SetLastError=true)]
-        private static extern byte PollingAndGetCardInformation(ref SystemCodes polling, ref byte numberOfCards, ref CardInformation xardInformation);
+        private static extern byte PollingAndGetCardInformation(ref SystemCodes polling, ref byte numberOfCards, ref CardInformation cardInformation);
         [STAThread]
         public static void Main()
         {
