@@ -53,7 +53,7 @@ namespace ReadFeliCa64
             try
             {
                 // オープン処理
-                returnCode = Rreader_Open();
+                returnCode = Reader_Open();
                 if (returnCode < 0)
                 {
                     File.WriteAllText(ResultFile, "Error:" + returnCode.ToString() + "\r\n", Encoding.Default);
@@ -81,7 +81,7 @@ namespace ReadFeliCa64
 
                 // ファイルへ書き込み
                 // クローズ処理
-                returnCode = Rreader_Close();
+                returnCode = Reader_Close();
                 if (returnCode == 0)
                 {
                     File.WriteAllText(ResultFile, IDmStr + "\r\n", Encoding.Default);
@@ -98,7 +98,7 @@ namespace ReadFeliCa64
                 return;
             }
         }
-        static private int Rreader_Open()
+        static private int Reader_Open()
         {
             int functionReturnValue;
             if (InitializeLibrary() == 0u)
@@ -116,7 +116,7 @@ namespace ReadFeliCa64
             functionReturnValue = 0;
             return functionReturnValue;
         }
-        static private int Rreader_Close()
+        static private int Reader_Close()
         {
             int functionReturnValue;
             if (CloseReaderWriter() == 0u)
